@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace Lanvatro.Models;
+
+/// <summary>
+/// Keys bind through constructor parameters; a missing JSON key yields null.
+/// </summary>
+public record TranscribeResponse(
+    [property: JsonPropertyName("text")] string Text,
+    [property: JsonPropertyName("provider")] string Provider);
+
+public record FormatResponse(
+    [property: JsonPropertyName("text")] string Text);
