@@ -15,6 +15,15 @@ public record StatsResponse(
     [property: JsonPropertyName("gamification")] GamificationState? Gamification = null);
 
 /// <summary>
+/// One chart point: a day (Date) or, for the "day" period, an hour (Hour), with its words per
+/// minute.
+/// </summary>
+public record ChartPoint(
+    [property: JsonPropertyName("date")] string? Date,
+    [property: JsonPropertyName("hour")] string? Hour,
+    [property: JsonPropertyName("wpm")] int Wpm);
+
+/// <summary>
 /// The server may omit this, leaving it null in StatsResponse. Missing members here are filled with
 /// defaults too, so Rank or Achievements can still be null despite their types.
 /// </summary>

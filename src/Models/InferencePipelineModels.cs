@@ -11,3 +11,10 @@ public record TranscribeResponse(
 
 public record FormatResponse(
     [property: JsonPropertyName("text")] string Text);
+
+/// <summary>
+/// Words dictated against the plan's word limit; a limit of 0 or less means no limit.
+/// </summary>
+public record WordUsageResponse(
+    [property: JsonPropertyName("used")] int Used,
+    [property: JsonPropertyName("limit")] int Limit);

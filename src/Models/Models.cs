@@ -35,3 +35,37 @@ public record ProviderDailyCost(
     [property: JsonPropertyName("cost_usd")] double CostUsd,
     [property: JsonPropertyName("audio_minutes")] double AudioMinutes,
     [property: JsonPropertyName("transcriptions")] int Transcriptions);
+
+/// <summary>
+/// One uploaded dictation session; Id is generated per upload attempt.
+/// </summary>
+public record SessionStat(
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("word_count")] int WordCount,
+    [property: JsonPropertyName("duration_ms")] long DurationMs,
+    [property: JsonPropertyName("recorded_at")] string RecordedAt);
+
+/// <summary>
+/// A snippet change, pushed and pulled; Op is "add", "edit", "update" or "delete".
+/// </summary>
+public record SnippetEvent(
+    [property: JsonPropertyName("op")] string Op,
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("name")] string? Name,
+    [property: JsonPropertyName("content")] string? Content);
+
+/// <summary>
+/// A dictionary change, pushed and pulled; Op is "add", "edit" or "delete".
+/// </summary>
+public record DictionaryEvent(
+    [property: JsonPropertyName("op")] string Op,
+    [property: JsonPropertyName("id")] string Id,
+    [property: JsonPropertyName("text")] string? Text,
+    [property: JsonPropertyName("replacement")] string? Replacement);
+
+/// <summary>
+/// The events after the requested cursor, and the id of the last one.
+/// </summary>
+public record SyncEventsResponse<T>(
+    [property: JsonPropertyName("events")] T[] Events,
+    [property: JsonPropertyName("last_event_id")] long LastEventId);

@@ -42,6 +42,31 @@ public record WsTranscribeMetadata(
     [property: JsonPropertyName("audio_format")]         string AudioFormat);
 
 /// <summary>
+/// Opens a streamed session: the same fields as WsTranscribeMetadata, then PCM chunks as binary
+/// frames and a WsAudioEndMessage.
+/// </summary>
+public record WsTranscribeStartMessage(
+    [property: JsonPropertyName("type")]                 string Type,
+    [property: JsonPropertyName("session_id")]           string SessionId,
+    [property: JsonPropertyName("languages")]            string[] Languages,
+    [property: JsonPropertyName("main_language")]        string? MainLanguage,
+    [property: JsonPropertyName("tone")]                 string Tone,
+    [property: JsonPropertyName("translate")]            bool Translate,
+    [property: JsonPropertyName("target_language")]      string TargetLanguage,
+    [property: JsonPropertyName("dictionary")]           string[] Dictionary,
+    [property: JsonPropertyName("recording_duration_ms")] long RecordingDurationMs,
+    [property: JsonPropertyName("audio_format")]         string AudioFormat);
+
+public record WsAudioEndMessage(
+    [property: JsonPropertyName("type")]                  string Type,
+    [property: JsonPropertyName("session_id")]            string SessionId,
+    [property: JsonPropertyName("recording_duration_ms")] long RecordingDurationMs);
+
+public record WsFormatDelta(
+    [property: JsonPropertyName("type")] string Type,
+    [property: JsonPropertyName("text")] string Text);
+
+/// <summary>
 /// A result without the streamed key deserializes as false.
 /// </summary>
 public record WsResult(

@@ -31,6 +31,13 @@ public class LanvatroWebSocket : IDisposable
     private int _reconnectDelay = 1000;
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private string? _sessionToken;
+    private readonly string _url;
+
+    /// <param name="url">WebSocket endpoint. Defaults to the production endpoint.</param>
+    public LanvatroWebSocket(string? url = null)
+    {
+        _url = url ?? WsUrl;
+    }
 
     public bool IsConnected => _ws?.State == WebSocketState.Open;
 
@@ -84,7 +91,7 @@ public class LanvatroWebSocket : IDisposable
             return false;
         };
 
-        await _ws.ConnectAsync(new Uri(WsUrl), ct).ConfigureAwait(false);
+        await _ws.ConnectAsync(new Uri(_url), ct).ConfigureAwait(false);
 
         // Send auth
         var authMsg = JsonSerializer.Serialize(new WsAuthMessage("auth", _sessionToken!, _platform, _appVersion));

@@ -84,6 +84,7 @@ public class SyncManager
                         _db.AddSnippet(evt.Id, evt.Name, evt.Content, isPending: false);
                         break;
                     case "update":
+                    case "edit":
                         if (evt.Name is null || evt.Content is null) break;
                         _db.UpdateSnippetContent(evt.Id, evt.Name, evt.Content);
                         break;

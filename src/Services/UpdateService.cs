@@ -6,7 +6,10 @@ public class UpdateService
 {
     public const string UpdateFeedUrl = "https://app-updates.example/v1/updates/windows";
 
+    private static readonly TimeSpan CheckInterval = TimeSpan.FromHours(24);
+
     private readonly SettingsService _settings;
+    private System.Threading.Timer? _checkTimer;
 
     public event Action? UpdateAvailable;
     public string? AvailableVersion { get; private set; }
@@ -42,8 +45,13 @@ public class UpdateService
         IsFirstAlert = false;
     }
 
+    /// <summary>
+    /// Checks the update feed every 24 hours through TriggerUpdate; the first check is 24 hours
+    /// after start, since App already checks at startup.
+    /// </summary>
     public void Start()
     {
+        _checkTimer ??= new System.Threading.Timer(_ => TriggerUpdate(), null, CheckInterval, CheckInterval);
     }
 
     public void TriggerUpdate()
