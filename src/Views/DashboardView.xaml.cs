@@ -212,10 +212,17 @@ public partial class DashboardView : UserControl
             : "—";
 
         // Milestone
-        MilestoneSection.Visibility = Visibility.Visible;
-        TxtMilestoneBooks.Text = $"{gam.Milestone.CurrentBook} → {gam.Milestone.NextBook}";
-        MilestoneProgressBar.Width = Math.Max(0, gam.Milestone.Progress * (MilestoneSection.ActualWidth - 32));
-        TxtMilestoneProgress.Text = $"{gam.Milestone.CurrentBookWords:N0} / {gam.Milestone.NextBookWords:N0} words";
+        if (gam.Milestone is not null)
+        {
+            MilestoneSection.Visibility = Visibility.Visible;
+            TxtMilestoneBooks.Text = $"{gam.Milestone.CurrentBook} → {gam.Milestone.NextBook}";
+            MilestoneProgressBar.Width = Math.Max(0, gam.Milestone.Progress * (MilestoneSection.ActualWidth - 32));
+            TxtMilestoneProgress.Text = $"{gam.Milestone.CurrentBookWords:N0} / {gam.Milestone.NextBookWords:N0} words";
+        }
+        else
+        {
+            MilestoneSection.Visibility = Visibility.Collapsed;
+        }
     }
 
     /// <summary>
@@ -394,6 +401,32 @@ public partial class DashboardView : UserControl
             };
             HeatmapGrid.Children.Add(cell);
         }
+    }
+
+    /// <summary>
+    /// Redraws the WPM line on the axes InitChart created. The Y axis starts at 0 and tops out at
+    /// bestWpm, or scales to the data when bestWpm is 0; an empty array leaves no series.
+    /// </summary>
+    private void UpdateChart(ChartPoint[] points, int bestWpm)
+    {
+        var xAxis = (Axis)WpmChart.XAxes.First();
+        var yAxis = (Axis)WpmChart.YAxes.First();
+        xAxis.Labels = points.Select(FormatChartLabel).ToArray();
+        yAxis.MinLimit = 0;
+        yAxis.MaxLimit = bestWpm > 0 ? bestWpm : null;
+
+        WpmChart.Series = points.Length == 0
+            ? []
+            : [
+                new LineSeries<int>
+                {
+                    Values = points.Select(p => p.Wpm).ToArray(),
+                    Stroke = new SolidColorPaint(AccentColor) { StrokeThickness = 2 },
+                    Fill = null,
+                    GeometrySize = 6,
+                    GeometryStroke = new SolidColorPaint(AccentColor) { StrokeThickness = 2 },
+                },
+            ];
     }
 
     private static string FormatChartLabel(ChartPoint p)

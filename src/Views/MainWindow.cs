@@ -38,7 +38,11 @@ public partial class MainWindow : Window
     private void SidebarButton_Click(object sender, RoutedEventArgs e)
     {
         if (sender is Button btn && btn.Tag is string tag)
+        {
             UpdateActiveButton(tag);
+            // The Tag doubles as the navigation key MainViewModel switches views by.
+            (DataContext as ViewModels.MainViewModel)?.NavigateCommand.Execute(tag);
+        }
     }
 
     private void UpdateActiveButton(string active)
