@@ -260,7 +260,7 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
     {
         var bytes = System.Text.Encoding.UTF8.GetBytes(body);
         // A body starting with "<" is sent as HTML. Any other body is sent as plain text.
-        context.Response.ContentType = body.StartsWith("<") ? "text/html" : "text/plain";
+        context.Response.ContentType = body.StartsWith("<") ? "text/html; charset=utf-8" : "text/plain; charset=utf-8";
         context.Response.ContentLength64 = bytes.Length;
         await context.Response.OutputStream.WriteAsync(bytes);
         context.Response.Close();
