@@ -22,6 +22,7 @@ public partial class App : Application
     private bool _trayIconReady;
     private DictationOverlayWindow? _overlay;
     private bool _servicesWired;
+    private bool _handlersWired;
 
     public static IServiceProvider Services { get; private set; } = null!;
 
@@ -121,12 +122,15 @@ public partial class App : Application
 
     private void HandleSignOut()
     {
+        // OnAuthLost can fire more than once for one loss (both syncs answered 401); only the
+        // first finds the services wired, so one sign-in window opens.
+        if (!_servicesWired) return;
         var sEngine = Services.GetRequiredService<LanvatroEngine>();
         sEngine.IsProUser = false;
         Services.GetRequiredService<HotKeyManager>().Uninstall();
         Services.GetRequiredService<LanvatroWebSocket>().Disconnect();
-        _overlay?.Close();  _overlay = null;
-        // Cleared so the next sign-in wires services again.
+        _overlay?.HideOverlay();
+        // Cleared so the next sign-in connects, installs the hook and syncs again.
         _servicesWired = false;
 
         var mainWin = MainWindow;
@@ -179,8 +183,8 @@ public partial class App : Application
 
     private void WireAuthenticatedServices()
     {
-        // Both the startup path and each sign-in call this, so handlers and services are set up
-        // once per sign-in.
+        // Both the startup path and each sign-in call this; HandleSignOut clears the flag, so what
+        // follows up to the handlers runs once per sign-in.
         if (_servicesWired) return;
         _servicesWired = true;
 
@@ -190,7 +194,6 @@ public partial class App : Application
         // Prune local transcription cache on startup (7-day retention)
         db.PruneOldTranscriptions(7);
 
-        // Start WebSocket for real-time plan tier updates
         var wsService = Services.GetRequiredService<LanvatroWebSocket>();
         var engine    = Services.GetRequiredService<LanvatroEngine>();
         // An informational version like "1.4.2+abc123" becomes "1.4.2". "0.0.0" is used when the
@@ -199,14 +202,6 @@ public partial class App : Application
             .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()
             ?.InformationalVersion.Split('+')[0] ?? "0.0.0";
         wsService.Configure("windows", rawVersion);
-        wsService.OnUpdateAvailable += (version, url) =>
-        {
-            var updateSvc = Services.GetRequiredService<UpdateService>();
-            Dispatcher.Invoke(() => updateSvc.HandleUpdateAvailable(version, url));
-        };
-        _ = wsService.ConnectAsync(auth.SessionToken);
-        // With CancellationToken.None the loop runs for the rest of the process.
-        _ = wsService.ReconnectLoopAsync(System.Threading.CancellationToken.None);
 
         // Fetch plan after successful auth, updating in-memory state only.
         var apiClient = Services.GetRequiredService<ApiClient>();
@@ -247,6 +242,27 @@ public partial class App : Application
         // An unparsable or empty key leaves no hotkey registered.
         if (Enum.TryParse(settings.Settings.HotkeyKey, out Key key))
             hotkeyManager.SetHotKey(mods, key, settings.Settings.HotkeyMode);
+
+        // Sync dictionary and snippets on authentication
+        var syncManager = Services.GetRequiredService<SyncManager>();
+        _ = syncManager.SyncDictionaryAsync();
+        _ = syncManager.SyncSnippetsAsync();
+
+        // Start WebSocket for real-time plan tier updates
+        _ = wsService.ConnectAsync(auth.SessionToken);
+
+        // Event handlers, the reconnect loop, the updater and the overlay are set up once per
+        // process and stay through sign-out, so no sign-in subscribes them a second time.
+        if (_handlersWired) return;
+        _handlersWired = true;
+
+        wsService.OnUpdateAvailable += (version, url) =>
+        {
+            var updateSvc = Services.GetRequiredService<UpdateService>();
+            Dispatcher.Invoke(() => updateSvc.HandleUpdateAvailable(version, url));
+        };
+        // With CancellationToken.None the loop runs for the rest of the process.
+        _ = wsService.ReconnectLoopAsync(System.Threading.CancellationToken.None);
 
         // Wire result -> paste
         var paste = Services.GetRequiredService<PasteManager>();
@@ -305,11 +321,6 @@ public partial class App : Application
                 statsSync.FlushAsync();
             });
         };
-
-        // Sync dictionary and snippets on authentication
-        var syncManager = Services.GetRequiredService<SyncManager>();
-        _ = syncManager.SyncDictionaryAsync();
-        _ = syncManager.SyncSnippetsAsync();
 
         // Configure auto-updater
         AutoUpdater.RunUpdateAsAdmin = false;
@@ -450,6 +461,8 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        // A second launch shuts down before Services is built and has nothing to dispose.
+        if (Services == null) { base.OnExit(e); return; }
         _overlay?.Close();
         _trayIcon?.Dispose();
         Services.GetRequiredService<HotKeyManager>().Dispose();
