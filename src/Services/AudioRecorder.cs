@@ -43,7 +43,8 @@ public class AudioRecorder
     public void Start()
     {
         // An empty or stale id records from -1, the WAVE_MAPPER default device.
-        var deviceNumber = int.TryParse(_settings.Settings.SelectedMicrophoneId, out var n) ? n : -1;
+        var deviceNumber = int.TryParse(_settings.Settings.SelectedMicrophoneId, out var n)
+            && n >= 0 && n < WaveIn.DeviceCount ? n : -1;
 
         // WaveIn posts RecordingStopped to the SynchronizationContext current at construction.
         // Stop blocks the calling (UI) thread until that event, so the recorder is built without

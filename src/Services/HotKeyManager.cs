@@ -84,10 +84,15 @@ public class HotKeyManager : IDisposable
             {
                 var key = KeyInterop.KeyFromVirtualKey((int)info.vkCode);
                 var msg = (int)wParam;
+                var wasActive = _pressActive;
                 if (msg is NativeInterop.WM_KEYDOWN or NativeInterop.WM_SYSKEYDOWN)
                     OnKeyDown(key);
                 else if (msg is NativeInterop.WM_KEYUP or NativeInterop.WM_SYSKEYUP)
                     OnKeyUp(key);
+                // The down, repeats and up of a matched press stay out of the focused window. A
+                // modifier hotkey passes, so Ctrl and Shift still work in other apps.
+                if (key == _key && (wasActive || _pressActive) && ModifierOf(_key) == ModifierKeys.None)
+                    return 1;
             }
         }
         return NativeInterop.CallNextHookEx(_hook, nCode, wParam, lParam);
@@ -154,16 +159,18 @@ public class HotKeyManager : IDisposable
         if (IsDown(NativeInterop.VK_MENU)) mods |= ModifierKeys.Alt;
         if (IsDown(NativeInterop.VK_LWIN) || IsDown(NativeInterop.VK_RWIN)) mods |= ModifierKeys.Windows;
 
-        mods &= ~(_key switch
-        {
-            Key.LeftCtrl or Key.RightCtrl => ModifierKeys.Control,
-            Key.LeftShift or Key.RightShift => ModifierKeys.Shift,
-            Key.LeftAlt or Key.RightAlt => ModifierKeys.Alt,
-            Key.LWin or Key.RWin => ModifierKeys.Windows,
-            _ => ModifierKeys.None
-        });
+        mods &= ~ModifierOf(_key);
         return mods;
     }
+
+    private static ModifierKeys ModifierOf(Key key) => key switch
+    {
+        Key.LeftCtrl or Key.RightCtrl => ModifierKeys.Control,
+        Key.LeftShift or Key.RightShift => ModifierKeys.Shift,
+        Key.LeftAlt or Key.RightAlt => ModifierKeys.Alt,
+        Key.LWin or Key.RWin => ModifierKeys.Windows,
+        _ => ModifierKeys.None
+    };
 
     private static bool IsDown(int vk) => (NativeInterop.GetAsyncKeyState(vk) & 0x8000) != 0;
 

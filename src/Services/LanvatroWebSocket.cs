@@ -150,6 +150,8 @@ public class LanvatroWebSocket : IDisposable
         if (root.GetProperty("type").GetString() == "error")
         {
             var err = JsonSerializer.Deserialize<WsError>(json)!;
+            if (!string.IsNullOrEmpty(err.Code))
+                throw new WsTerminalErrorException(err.Code, err.Message);
             throw new InvalidOperationException(err.Message);
         }
         // On this path, every non-error reply is read as the result. Format deltas are not

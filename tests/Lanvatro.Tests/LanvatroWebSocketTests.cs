@@ -161,11 +161,17 @@ public class LanvatroWebSocketTests
             await p.AcceptAuthAsync(ws);
             await p.ReceiveAsync(ws);
             await WsPeer.SendAsync(ws, """{"type":"error","message":"Word limit reached","code":"limit_reached"}""");
+            await p.ReceiveAsync(ws); // transcribe
+            await p.ReceiveAsync(ws); // audio
+            await WsPeer.SendAsync(ws, """{"type":"error","message":"Weekly word limit reached","code":"limit_reached"}""");
         });
         using var client = new LanvatroWebSocket(peer.Url);
         await client.ConnectAsync("tok");
 
         var error = await Assert.ThrowsAsync<WsTerminalErrorException>(() => client.SendAudioEndAndAwaitResultAsync("s1", 100));
         Assert.Equal(("limit_reached", "Word limit reached"), (error.Code, error.Message));
+        var whole = await Assert.ThrowsAsync<WsTerminalErrorException>(() =>
+            client.TranscribeAsync(new byte[2], ["en"], "neutral", false, "", [], 10));
+        Assert.Equal(("limit_reached", "Weekly word limit reached"), (whole.Code, whole.Message));
     }
 }
