@@ -91,15 +91,10 @@ public partial class DashboardView : UserControl
 
     private void UpdatePeriodButtons(string active)
     {
-        BtnDay.Style = active == "day"
-            ? (Style)FindResource("PeriodButtonActiveStyle")
-            : (Style)FindResource("PeriodButtonStyle");
-        BtnWeek.Style = active == "week"
-            ? (Style)FindResource("PeriodButtonActiveStyle")
-            : (Style)FindResource("PeriodButtonStyle");
-        BtnMonth.Style = active == "month"
-            ? (Style)FindResource("PeriodButtonActiveStyle")
-            : (Style)FindResource("PeriodButtonStyle");
+        // Resource references, so the buttons follow the theme when ThemeManager swaps it.
+        BtnDay.SetResourceReference(StyleProperty, active == "day" ? "PeriodButtonActiveStyle" : "PeriodButtonStyle");
+        BtnWeek.SetResourceReference(StyleProperty, active == "week" ? "PeriodButtonActiveStyle" : "PeriodButtonStyle");
+        BtnMonth.SetResourceReference(StyleProperty, active == "month" ? "PeriodButtonActiveStyle" : "PeriodButtonStyle");
     }
 
     private async Task LoadStatsAsync(string period)
@@ -160,9 +155,10 @@ public partial class DashboardView : UserControl
         RankSection.Visibility = Visibility.Visible;
         TxtRankLevel.Text = gam.Rank.Level.ToString();
         TxtRankName.Text = LocalizedRankName(gam.Rank.Level, gam.Rank.Name);
-        // ActualWidth is zero before the first layout, so the widths can be clamped to 0 on the
-        // first load. The 92 and 32 are the section's non-bar space. Progress is taken as a 0 to 1
-        // fraction and is not capped above.
+        // A section that was collapsed has no ActualWidth until a layout pass, so one runs before
+        // each bar is sized. The 92 and 32 are the section's non-bar space. Progress is taken as a
+        // 0 to 1 fraction and is not capped above.
+        UpdateLayout();
         RankProgressBar.Width = Math.Max(0, gam.Rank.Progress * (RankSection.ActualWidth - 92));
         TxtRankProgress.Text = $"{gam.Rank.TotalWords:N0} / {gam.Rank.NextThreshold:N0} words";
 
@@ -181,6 +177,7 @@ public partial class DashboardView : UserControl
             // than dividing by zero.
             var pct = gam.Challenge.Target > 0
                 ? Math.Min(1.0, (double)gam.Challenge.Progress / gam.Challenge.Target) : 0;
+            UpdateLayout();
             ChallengeProgressBar.Width = Math.Max(0, pct * (ChallengeSection.ActualWidth - 32));
             TxtChallengeProgress.Text = gam.Challenge.Completed
                 ? Strings.Dashboard_Completed
@@ -216,6 +213,7 @@ public partial class DashboardView : UserControl
         {
             MilestoneSection.Visibility = Visibility.Visible;
             TxtMilestoneBooks.Text = $"{gam.Milestone.CurrentBook} → {gam.Milestone.NextBook}";
+            UpdateLayout();
             MilestoneProgressBar.Width = Math.Max(0, gam.Milestone.Progress * (MilestoneSection.ActualWidth - 32));
             TxtMilestoneProgress.Text = $"{gam.Milestone.CurrentBookWords:N0} / {gam.Milestone.NextBookWords:N0} words";
         }

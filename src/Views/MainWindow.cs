@@ -50,10 +50,9 @@ public partial class MainWindow : Window
         foreach (var (tag, btn) in _sidebarButtons)
         {
             // Every button is restyled on each call, so exactly one button ends up active when the
-            // tag matches.
-            btn.Style = tag == active
-                ? (Style)FindResource("SidebarButtonActiveStyle")
-                : (Style)FindResource("SidebarButtonStyle");
+            // tag matches. A resource reference follows the theme when ThemeManager swaps it.
+            btn.SetResourceReference(StyleProperty,
+                tag == active ? "SidebarButtonActiveStyle" : "SidebarButtonStyle");
         }
     }
 
