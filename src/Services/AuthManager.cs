@@ -55,8 +55,9 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
         if (IsAuthenticated)
         {
             _api.SessionToken = _sessionToken;
-            // If email not stored yet, fetch it
-            if (string.IsNullOrEmpty(UserEmail))
+            // Names are kept in memory only, so the profile is fetched on every start; this also
+            // fills in an email that is not stored yet.
+            if (string.IsNullOrEmpty(UserEmail) || DisplayName is null)
                 _ = FetchAndSaveUserInfo();
         }
     }
@@ -130,7 +131,7 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
     }
 
     /// <summary>Fetch user info from /v1/me and save to the credential store.
-    /// Called after sign-in and on startup if email is missing.</summary>
+    /// Called after sign-in and on startup.</summary>
     public async Task FetchAndSaveUserInfo()
     {
         try
@@ -216,12 +217,12 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
 
         // One token covers both the 120-second timeout and CancelOAuthFlow. Either ends the wait
         // with OperationCanceledException.
-        _oauthCts = new CancellationTokenSource(TimeSpan.FromSeconds(120));
+        var oauthCts = _oauthCts = new CancellationTokenSource(TimeSpan.FromSeconds(120));
         try
         {
             // Only the first request to the listener is handled, and the listener closes after
             // answering it.
-            var context = await listener.GetContextAsync().WaitAsync(_oauthCts.Token);
+            var context = await listener.GetContextAsync().WaitAsync(oauthCts.Token);
             var req = context.Request;
             var session_token = req.QueryString["session_token"];
             var expires_at = req.QueryString["expires_at"];
@@ -249,8 +250,9 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
         catch (OperationCanceledException) { return (null, null); }
         finally
         {
-            // Cleared so that CancelOAuthFlow becomes a no-op once this flow has finished.
-            _oauthCts = null;
+            // Cleared so that CancelOAuthFlow becomes a no-op once this flow has finished, unless a
+            // newer flow has already put its own source there.
+            Interlocked.CompareExchange(ref _oauthCts, null, oauthCts);
             listener.Stop();
             listener.Close();
         }
@@ -276,6 +278,8 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
         _expiresAt = null;
         UserEmail = null;
         AuthProvider = null;
+        FirstName = null;
+        LastName = null;
         _api.SessionToken = null;
         // device_id is kept so the device identity survives sign-out.
         CredentialStore.Remove("session_token");
@@ -285,6 +289,7 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
         OnPropertyChanged(nameof(IsAuthenticated));
         OnPropertyChanged(nameof(UserEmail));
         OnPropertyChanged(nameof(AuthProvider));
+        OnPropertyChanged(nameof(DisplayName));
         OnAuthLost?.Invoke();
     }
 

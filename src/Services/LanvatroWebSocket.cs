@@ -30,6 +30,9 @@ public class LanvatroWebSocket : IDisposable
     private CancellationTokenSource? _cts;
     private int _reconnectDelay = 1000;
     private readonly SemaphoreSlim _sendLock = new(1, 1);
+    // Held for a whole connect, so ConnectAsync and the reconnect loop never replace each other's
+    // socket while it is connecting.
+    private readonly SemaphoreSlim _connectLock = new(1, 1);
     private string? _sessionToken;
     private readonly string _url;
 
@@ -58,9 +61,14 @@ public class LanvatroWebSocket : IDisposable
     {
         _sessionToken = sessionToken;
         // This linked source is what Disconnect cancels. ReconnectLoopAsync runs on the token
-        // passed to it instead.
+        // passed to it instead. The previous source is disposed, which frees its link to the
+        // earlier caller's token.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        await ConnectInternal(_cts.Token).ConfigureAwait(false);
+        var token = _cts.Token;
+        await _connectLock.WaitAsync(token).ConfigureAwait(false);
+        try { await ConnectInternal(token).ConfigureAwait(false); }
+        finally { _connectLock.Release(); }
     }
 
     private async Task ConnectInternal(CancellationToken ct)
@@ -101,11 +109,22 @@ public class LanvatroWebSocket : IDisposable
 
         // Wait for auth_ok
         var response = await ReceiveTextAsync(ct).ConfigureAwait(false);
-        var authOk = JsonSerializer.Deserialize<WsAuthOk>(response);
-        // Any other reply fails the connect, including an error message or valid JSON without a
-        // matching type. Text that is not JSON fails earlier, when it is deserialized.
-        if (authOk?.Type != "auth_ok")
-            throw new InvalidOperationException("WS auth failed: " + response);
+        WsAuthOk? authOk;
+        try
+        {
+            authOk = JsonSerializer.Deserialize<WsAuthOk>(response);
+            // Any other reply fails the connect, including an error message or valid JSON without
+            // a matching type. Text that is not JSON fails earlier, when it is deserialized.
+            if (authOk?.Type != "auth_ok")
+                throw new InvalidOperationException("WS auth failed: " + response);
+        }
+        catch
+        {
+            // The server may keep the socket open; aborting it keeps IsConnected false, so the
+            // reconnect loop tries again and no transcription goes out unauthenticated.
+            _ws.Abort();
+            throw;
+        }
 
         // Backoff is reset only after authentication succeeds, not when the TCP/TLS connect
         // succeeds.
@@ -233,7 +252,10 @@ public class LanvatroWebSocket : IDisposable
                 if (!IsConnected && _sessionToken != null)
                 {
                     await Task.Delay(_reconnectDelay, ct).ConfigureAwait(false);
-                    await ConnectInternal(ct).ConfigureAwait(false);
+                    // A connect that ConnectAsync started meanwhile is waited for, not replaced.
+                    await _connectLock.WaitAsync(ct).ConfigureAwait(false);
+                    try { if (!IsConnected) await ConnectInternal(ct).ConfigureAwait(false); }
+                    finally { _connectLock.Release(); }
                 }
                 await Task.Delay(5000, ct).ConfigureAwait(false);
             }

@@ -45,7 +45,7 @@ public class StatsSyncManager : IDisposable
         _lock.Wait();
         try
         {
-            _queue.Add(new PendingStat(wordCount, durationMs, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")));
+            _queue.Add(new PendingStat(wordCount, durationMs, DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture)));
             // The queue is persisted on every add, so stats recorded before a crash survive until
             // the next flush.
             SaveQueue();

@@ -62,9 +62,10 @@ public class SyncManager
         {
             _auth.HandleUnauthorized();
         }
-        catch
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            // Silent on network failure
+            // Silent on network failure; any other error, such as a failed database write, is
+            // left to the caller.
         }
     }
 
@@ -106,9 +107,10 @@ public class SyncManager
         {
             _auth.HandleUnauthorized();
         }
-        catch
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
-            // Silent on network failure
+            // Silent on network failure; any other error, such as a failed database write, is
+            // left to the caller.
         }
     }
 }

@@ -83,8 +83,8 @@ public partial class DashboardView : UserControl
         {
             _currentPeriod = period;
             UpdatePeriodButtons(period);
-            // Clicks are not cancelled or ordered, so a slow earlier response can finish last and
-            // overwrite the newer period's numbers.
+            // Clicks are not cancelled; LoadStatsAsync drops a response whose period is no longer
+            // the current one, so a slow earlier response cannot overwrite the newer numbers.
             _ = LoadStatsAsync(period);
         }
     }
@@ -110,6 +110,8 @@ public partial class DashboardView : UserControl
             // A null result is turned into an exception so it takes the same error path as a
             // failed request.
             var resp = await _stats.SyncAndFetchAsync(period) ?? throw new Exception("Failed to fetch stats");
+            // A response, or a failure, for a period the user has since left is dropped.
+            if (period != _currentPeriod) return;
             TxtTotalWords.Text = resp.TotalWords.ToString("N0");
             TxtAvgWpm.Text = resp.AvgWpm.ToString();
             TxtSessions.Text = resp.TotalSessions.ToString();
@@ -127,6 +129,7 @@ public partial class DashboardView : UserControl
         }
         catch (Exception ex)
         {
+            if (period != _currentPeriod) return;
             StatsError.Text = string.Format(Strings.Common_FailedToLoadStats, ex.Message);
             StatsError.Visibility = Visibility.Visible;
             TxtTotalWords.Text = "—";
@@ -373,7 +376,7 @@ public partial class DashboardView : UserControl
         {
             // The lookup key must match the Date format sent by the server, or every cell reads as
             // zero words.
-            var key = date.ToString("yyyy-MM-dd");
+            var key = date.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
             var words = dayLookup.GetValueOrDefault(key, 0);
             // The 1.5 factor saturates early: any day at two thirds of the busiest day or more
             // gets full intensity. Example: 400 of 600 words gives 1.0; 200 of 600 gives 0.5.

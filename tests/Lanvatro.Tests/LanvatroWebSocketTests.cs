@@ -19,10 +19,11 @@ public class LanvatroWebSocketTests
         public List<int> BinarySizes { get; } = new();
         public string Url => _server.BaseUrl.Replace("http://", "ws://") + "v1/ws";
 
-        public WsPeer(Func<WsPeer, WebSocket, Task> script)
+        public WsPeer(Func<WsPeer, WebSocket, Task> script, int acceptDelayMs = 0)
         {
             _server = new LocalServer(async (ctx, _) =>
             {
+                await Task.Delay(acceptDelayMs);
                 var ws = (await ctx.AcceptWebSocketAsync(null)).WebSocket;
                 await script(this, ws);
                 // Holds the socket open until the client closes it, then answers the close.
@@ -89,6 +90,25 @@ public class LanvatroWebSocketTests
         });
         using var refused = new LanvatroWebSocket(refusing.Url);
         await Assert.ThrowsAsync<InvalidOperationException>(() => refused.ConnectAsync("bad"));
+        // The refused socket is still open on the server's side, but it must not count as connected.
+        Assert.False(refused.IsConnected);
+    }
+
+    [Fact]
+    public async Task ReconnectLoopLeavesAConnectInProgressAlone()
+    {
+        // The server answers the upgrade after the loop's first retry (1 s) is due.
+        using var peer = new WsPeer((p, ws) => p.AcceptAuthAsync(ws), acceptDelayMs: 2000);
+        using var client = new LanvatroWebSocket(peer.Url);
+        using var stop = new CancellationTokenSource();
+
+        var connect = client.ConnectAsync("tok");
+        var loop = client.ReconnectLoopAsync(stop.Token);
+        await connect;
+
+        Assert.True(client.IsConnected);
+        stop.Cancel();
+        await loop;
     }
 
     [Fact]

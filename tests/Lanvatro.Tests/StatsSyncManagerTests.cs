@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Lanvatro.Services;
 
@@ -17,7 +18,11 @@ public class StatsSyncManagerTests
         using var api = new ApiClient(server.BaseUrl) { SessionToken = "tok" };
         using var stats = new StatsSyncManager(api);
 
-        stats.AddStat(12, 3000);
+        // The timestamp is a Gregorian UTC time whatever the user's culture and calendar.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("th-TH");
+        try { stats.AddStat(12, 3000); }
+        finally { CultureInfo.CurrentCulture = culture; }
         stats.AddStat(5, 0); // no duration: not counted
         await stats.FlushAsync();
 
@@ -26,6 +31,9 @@ public class StatsSyncManagerTests
         var session = JsonDocument.Parse(body).RootElement.GetProperty("sessions").EnumerateArray().Single();
         Assert.Equal(12, session.GetProperty("word_count").GetInt32());
         Assert.Equal(3000, session.GetProperty("duration_ms").GetInt64());
+        var recordedAt = DateTime.Parse(session.GetProperty("recorded_at").GetString()!, CultureInfo.InvariantCulture,
+            DateTimeStyles.AdjustToUniversal);
+        Assert.True(Math.Abs((DateTime.UtcNow - recordedAt).TotalMinutes) < 1);
         Assert.Empty(PendingWordCounts(data));
     }
 
