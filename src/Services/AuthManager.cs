@@ -57,8 +57,7 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
             _api.SessionToken = _sessionToken;
             // Names are kept in memory only, so the profile is fetched on every start; this also
             // fills in an email that is not stored yet.
-            if (string.IsNullOrEmpty(UserEmail) || DisplayName is null)
-                _ = FetchAndSaveUserInfo();
+            _ = FetchAndSaveUserInfo();
         }
     }
 
