@@ -125,8 +125,8 @@ public partial class App : Application
         // OnAuthLost can fire more than once for one loss (both syncs answered 401); only the
         // first finds the services wired, so one sign-in window opens.
         if (!_servicesWired) return;
-        var sEngine = Services.GetRequiredService<LanvatroEngine>();
-        sEngine.IsProUser = false;
+        var engine = Services.GetRequiredService<LanvatroEngine>();
+        engine.IsProUser = false;
         Services.GetRequiredService<HotKeyManager>().Uninstall();
         Services.GetRequiredService<LanvatroWebSocket>().Disconnect();
         _overlay?.HideOverlay();
@@ -225,8 +225,8 @@ public partial class App : Application
         var settings = Services.GetRequiredService<SettingsService>();
         // "Ctrl+Shift" yields Control|Shift. Unknown names add nothing, and an empty setting gives
         // no modifiers.
-        var savedModmasks = settings.Settings.HotkeyModifiers ?? "";
-        var modNames = savedModmasks.Split('+', StringSplitOptions.RemoveEmptyEntries);
+        var savedModifiers = settings.Settings.HotkeyModifiers ?? "";
+        var modNames = savedModifiers.Split('+', StringSplitOptions.RemoveEmptyEntries);
         var mods = ModifierKeys.None;
         foreach (var m in modNames)
         {

@@ -25,7 +25,7 @@ public class ApiClient : IDisposable
     /// <param name="baseUrl">Service root ending in "/". Defaults to the production host.</param>
     public ApiClient(string? baseUrl = null)
     {
-        var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = ValidateCertificatePublic };
+        var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = ValidateCertificate };
         _http = new HttpClient(handler) { BaseAddress = new Uri(baseUrl ?? BaseUrl) };
     }
 
@@ -33,7 +33,7 @@ public class ApiClient : IDisposable
     /// The same rule as the WebSocket: a valid chain, and one of its elements matching one of the
     /// two SPKI SHA-256 pins.
     /// </summary>
-    public static bool ValidateCertificatePublic(HttpRequestMessage request, X509Certificate2? cert,
+    public static bool ValidateCertificate(HttpRequestMessage request, X509Certificate2? cert,
         X509Chain? chain, SslPolicyErrors errors)
     {
         if (errors != SslPolicyErrors.None || chain == null) return false;

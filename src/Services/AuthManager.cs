@@ -137,7 +137,7 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
         {
             // Uses the token held at call time. A non-success status, a null body or an exception
             // leaves the profile unchanged.
-            using var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = ApiClient.ValidateCertificatePublic };
+            using var handler = new HttpClientHandler { ServerCertificateCustomValidationCallback = ApiClient.ValidateCertificate };
             using var client = new HttpClient(handler);
             client.DefaultRequestHeaders.Authorization =
                 new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", _sessionToken);
@@ -223,8 +223,8 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
             // answering it.
             var context = await listener.GetContextAsync().WaitAsync(oauthCts.Token);
             var req = context.Request;
-            var session_token = req.QueryString["session_token"];
-            var expires_at = req.QueryString["expires_at"];
+            var sessionToken = req.QueryString["session_token"];
+            var expiresAt = req.QueryString["expires_at"];
             var returnedState = req.QueryString["state"];
 
             // A callback whose state differs from the one sent is rejected, so a redirect from
@@ -235,12 +235,12 @@ public class AuthManager : System.ComponentModel.INotifyPropertyChanged, IDispos
                 return (null, null);
             }
 
-            if (session_token is not null)
+            if (sessionToken is not null)
             {
                 await RespondAndClose(context, "<html><body><h2>" + Resources.Strings.Auth_SignedIn + "</h2></body></html>");
-                // expires_at may be null here. The callers only save the session when both values
+                // expiresAt may be null here. The callers only save the session when both values
                 // are present.
-                return (session_token, expires_at);
+                return (sessionToken, expiresAt);
             }
 
             await RespondAndClose(context, Resources.Strings.Auth_Failed);

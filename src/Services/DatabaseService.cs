@@ -109,12 +109,12 @@ public class DatabaseService : IDisposable
     // ── Snippets ──────────────────────────────────────────────────────────────
 
     /// <summary>
-    /// isPending is the snippet's local-only flag. An add for an id that exists replaces it, so a
-    /// snippet switched back from local-only is re-added under its id.
+    /// An add for an id that exists replaces it, so a snippet switched back from local-only is
+    /// re-added under its id.
     /// </summary>
-    public void AddSnippet(string id, string name, string content, bool isPending) =>
+    public void AddSnippet(string id, string name, string content, bool localOnly) =>
         Execute("INSERT OR REPLACE INTO snippets (id, name, content, local_only) VALUES ($id, $name, $content, $localOnly)",
-            ("$id", id), ("$name", name), ("$content", content), ("$localOnly", isPending));
+            ("$id", id), ("$name", name), ("$content", content), ("$localOnly", localOnly));
 
     public void UpdateSnippet(string id, string name, string content, bool localOnly) =>
         Execute("UPDATE snippets SET name = $name, content = $content, local_only = $localOnly WHERE id = $id",

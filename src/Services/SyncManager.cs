@@ -81,8 +81,8 @@ public class SyncManager
                 {
                     case "add":
                         if (evt.Name is null || evt.Content is null) break;
-                        // Snippets from the server are stored as not pending.
-                        _db.AddSnippet(evt.Id, evt.Name, evt.Content, isPending: false);
+                        // Snippets from the server are stored as synced, not local-only.
+                        _db.AddSnippet(evt.Id, evt.Name, evt.Content, localOnly: false);
                         break;
                     case "update":
                     case "edit":

@@ -50,8 +50,8 @@ public class SyncManagerTests
             """{"events":[{"op":"add","id":"s1","name":"Sig","content":"Regards"},{"op":"edit","id":"s1","name":"Sig","content":"Best regards"},{"op":"delete","id":"local"},{"op":"delete","id":"synced"}],"last_event_id":4}"""));
         using var api = new ApiClient(server.BaseUrl);
         var (sync, _, db, settings) = Wire(api);
-        db.AddSnippet("local", "Address", "1 Main St", isPending: true);
-        db.AddSnippet("synced", "Old", "gone", isPending: false);
+        db.AddSnippet("local", "Address", "1 Main St", localOnly: true);
+        db.AddSnippet("synced", "Old", "gone", localOnly: false);
 
         await sync.SyncSnippetsAsync();
 
