@@ -386,9 +386,9 @@ public partial class DashboardView : UserControl
             var color = words == 0
                 ? Color.FromArgb(30, 128, 128, 128)
                 : Color.FromRgb(
-                    (byte)(0xE8 * intensity),
-                    (byte)(0x5D + (1 - intensity) * 50),
-                    (byte)(0x75 + (1 - intensity) * 50));
+                    (byte)(AccentColor.Red * intensity),
+                    (byte)(AccentColor.Green + (1 - intensity) * 50),
+                    (byte)(AccentColor.Blue + (1 - intensity) * 50));
 
             var cell = new System.Windows.Shapes.Rectangle
             {
